@@ -86,6 +86,9 @@ namespace DentalScannerSNX.Tests
             Color background = Shown();
             Plugin.IsCameraPreviewActive = true;
             Assert.Equal(Color.FromArgb(255, 0, 0), Shown());
+            // The input timer wakes the idle viewer to draw a fresh image.
+            Viewer.IdleMode = true;
+            PumpUntil(() => !Viewer.IdleMode);
             Plugin.ActiveCamera = 1;
             Assert.Equal(Color.FromArgb(255, 85, 0), Shown());
             Plugin.Brightness = 0.0;
