@@ -236,7 +236,6 @@ namespace DentalConfig
                 string text;
                 return TryGetValue(key, out text) ? text : key;
             }
-            set { base[key] = value; }
         }
     }
     public class ApplicationSettingsData
