@@ -102,7 +102,8 @@ namespace DentalScannerSNX
 
         /// <summary>
         /// Fetches the active camera's current image from the device. The viewer's Paint handler
-        /// shows it, and fetches again when the input timer has marked it stale.
+        /// shows it, and fetches again when the input timer has marked it stale. Every caller draws
+        /// afterwards itself, so redraw is not acted on here.
         /// </summary>
         unsafe private void ForceCameraImageUpdate(bool redraw)
         {
@@ -112,10 +113,6 @@ namespace DentalScannerSNX
             }
             Module1.GrabCameraImage(m_pScanner, ActiveCamera, ref pImages, ref pCameraTexDesc);
             timeOfLastCameraUpdate = DateTime.Now;
-            if (redraw && base.ViewerForScannerRendering != null)
-            {
-                base.ViewerForScannerRendering.EnforceDrawNow();
-            }
         }
 
         unsafe private void ViewerForScannerRendering_Paint(object sender, PaintEventArgs e)

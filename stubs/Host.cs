@@ -112,9 +112,12 @@ namespace DentalBaseDotNet
         public void ZoomToFullScene()
         {
             ABox3 box = ABox3.EmptyBox;
-            foreach (ViewerObject vobj in Objects.ToArray())
+            lock (Objects)
             {
-                box.ExtendBy(vobj.BoundingBox);
+                foreach (ViewerObject vobj in Objects)
+                {
+                    box.ExtendBy(vobj.BoundingBox);
+                }
             }
             ZoomToBox(box);
         }

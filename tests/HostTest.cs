@@ -51,10 +51,6 @@ namespace DentalScannerSNX.Tests
             Assert.True(done());
         }
 
-        protected static object Field(object o, string name)
-        {
-            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
         protected static void SetField(object o, string name, object value)
         {
             o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
