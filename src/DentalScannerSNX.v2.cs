@@ -241,16 +241,17 @@ namespace DentalScannerSNX
             foreach (ViewerObject vobj in m_currentModelScans)
             {
                 int i = 0;
-                // Backup_GetCount() is read again after each undo, so the loop bound follows the
-                // count as it changes.
-                if (0 < vobj.Backup_GetCount())
+                // The count is read once before the undos, so every entry is undone even where an
+                // undo lowers the count.
+                int backupCount = vobj.Backup_GetCount();
+                if (0 < backupCount)
                 {
                     retVal = true;
                     do
                     {
                         vobj.Backup_Undo();
                         i++;
-                    } while (i < vobj.Backup_GetCount());
+                    } while (i < backupCount);
                 }
                 vobj.Backup_RemoveAll();
             }
@@ -873,6 +874,8 @@ namespace DentalScannerSNX
                     // uninstall string decides the result. Later entries are never looked at.
                     if (subKeyNames[i].StartsWith("Identica"))
                     {
+                        if (subKey != null)
+                            subKey.Close();
                         subKey = uninstallRootKey.OpenSubKey(subKeyNames[i]);
                         if (subKey == null)
                             continue;
@@ -909,6 +912,13 @@ namespace DentalScannerSNX
             }
             catch (Exception ex)
             {
+            }
+            finally
+            {
+                if (subKey != null)
+                    subKey.Close();
+                if (uninstallRootKey != null)
+                    uninstallRootKey.Close();
             }
             return string.Empty;
         }
