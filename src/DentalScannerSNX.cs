@@ -517,9 +517,9 @@ namespace DentalScannerSNX
             _snxProgress();
 
         }
-        public void _snxProgressIndicatorSetUpper(int pos)
+        public void _snxProgressIndicatorSetUpper(int upper)
         {
-            _snxUpper = pos;
+            _snxUpper = upper;
             _snxProgress();
 
         }
@@ -556,26 +556,26 @@ namespace DentalScannerSNX
             {
                 int stepsTotal_divisor = stepsTotal;
                 int stepsDone = _snxStepCountDone;
-                int noStepsDone;
+                int stepsDoneClamped;
                 if (stepsDone < 0)
                 {
-                    noStepsDone = 0;
+                    stepsDoneClamped = 0;
                 }
                 else
                 {
-                    int stepsDone_limited;
+                    int stepsDoneAtMostTotal;
                     if (stepsDone <= stepsTotal_divisor)
                     {
-                        stepsDone_limited = stepsDone;
+                        stepsDoneAtMostTotal = stepsDone;
                     }
                     else
                     {
-                        stepsDone_limited = stepsTotal_divisor;
+                        stepsDoneAtMostTotal = stepsTotal_divisor;
                     }
-                    noStepsDone = stepsDone_limited;
+                    stepsDoneClamped = stepsDoneAtMostTotal;
                 }
                 // Integer + double promotes to double, so the division is not truncated.
-                p = (noStepsDone + p) / stepsTotal;
+                p = (stepsDoneClamped + p) / stepsTotal;
             }
             m_scanProgress = p;
             InvokeDentalScannerScanProgressChanged(p);
@@ -616,39 +616,39 @@ namespace DentalScannerSNX
                             // only when it is strictly nearer. Example: 0.425 gives 42.5, which
                             // becomes 43. A value of 1.5 gives 150, which is clamped to 100, and
                             // -0.2 is clamped to 0.
-                            double d2 = value * 100.0;
-                            double d3 = Math.Ceiling(d2);
-                            double d4 = Math.Floor(d2);
-                            double d5;
-                            if (d3 - d2 > d2 - d4)
+                            double scaled = value * 100.0;
+                            double ceiling = Math.Ceiling(scaled);
+                            double floor = Math.Floor(scaled);
+                            double nearest;
+                            if (ceiling - scaled > scaled - floor)
                             {
-                                d5 = d4;
+                                nearest = floor;
                             }
                             else
                             {
-                                d5 = d3;
+                                nearest = ceiling;
                             }
-                            int val = (int)d5;
-                            int noVal;
-                            if (val < 0)
+                            int rounded = (int)nearest;
+                            int percent;
+                            if (rounded < 0)
                             {
-                                noVal = 0;
+                                percent = 0;
                             }
                             else
                             {
-                                int noVal_noMax;
-                                if (val <= 100)
+                                int percentAtMost100;
+                                if (rounded <= 100)
                                 {
-                                    noVal_noMax = val;
+                                    percentAtMost100 = rounded;
                                 }
                                 else
                                 {
-                                    noVal_noMax = 100;
+                                    percentAtMost100 = 100;
                                 }
-                                noVal = noVal_noMax;
+                                percent = percentAtMost100;
                             }
-                            Trace.WriteLine("DentalScannerSNX::Brightness=" + noVal);
-                            Module1.ut(m_pScanner, noVal);
+                            Trace.WriteLine("DentalScannerSNX::Brightness=" + percent);
+                            Module1.ut(m_pScanner, percent);
                         }
                         // Resetting to MinValue makes the input timer treat the camera image as
                         // stale, so it redraws on its next tick.
@@ -776,44 +776,44 @@ namespace DentalScannerSNX
             // The dialog index maps as follows: 0..n-1 pick a listed file, n means "other file",
             // and n+1 means cancel, where n is the number of .pnl files found.
             string strResult = null;
-            List<string> rxdslist = new List<string>(new List<string>());
-            string str3 = GetUserSettingsDir();
-            if (!(string.IsNullOrEmpty(str3) || !Directory.Exists(str3)))
+            List<string> pnlFiles = new List<string>(new List<string>());
+            string settingsDir = GetUserSettingsDir();
+            if (!(string.IsNullOrEmpty(settingsDir) || !Directory.Exists(settingsDir)))
             {
-                rxdslist.AddRange(Directory.GetFiles(str3, "*.pnl"));
+                pnlFiles.AddRange(Directory.GetFiles(settingsDir, "*.pnl"));
             }
-            List<string> list3 = new List<string>();
-            foreach (string str4 in rxdslist)
+            List<string> choices = new List<string>();
+            foreach (string pnlFile in pnlFiles)
             {
-                list3.Add(Path.GetFileNameWithoutExtension(str4));
+                choices.Add(Path.GetFileNameWithoutExtension(pnlFile));
             }
-            list3.Add(ConfigBase.Translation["Other PNL File"]);
-            list3.Add(ConfigBase.Translation["Cancel"]);
+            choices.Add(ConfigBase.Translation["Other PNL File"]);
+            choices.Add(ConfigBase.Translation["Cancel"]);
             strResult = "";
-            int num = MultiMessageBox.Show("DentalScanner.SNX.Calibration.SelectPanelCalibFile", list3);
-            if (num == rxdslist.Count)
+            int choice = MultiMessageBox.Show("DentalScanner.SNX.Calibration.SelectPanelCalibFile", choices);
+            if (choice == pnlFiles.Count)
             {
                 Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
                 dialog.DefaultExt = ".pnl";
                 dialog.Filter = "Calibration files (.pnl)|*.pnl";
                 // ShowDialog returns a nullable bool, and only an explicit true counts as
                 // accepted.
-                bool? flag = dialog.ShowDialog();
-                if (flag.HasValue && flag.Value == bResult)
+                bool? dialogResult = dialog.ShowDialog();
+                if (dialogResult.HasValue && dialogResult.Value == bResult)
                 {
                     try
                     {
                         // The chosen file is copied into the settings folder, overwriting any file
                         // of the same name. Attributes are reset to Normal so a read-only source
                         // does not stay read-only in the copy.
-                        string destFileName = Path.Combine(str3, Path.GetFileName(dialog.FileName));
+                        string destFileName = Path.Combine(settingsDir, Path.GetFileName(dialog.FileName));
                         File.Copy(dialog.FileName, destFileName, true);
                         File.SetAttributes(destFileName, FileAttributes.Normal);
                         strResult = destFileName;
                     }
                     catch (Exception exception)
                     {
-                        throw new DentalScannerException("Couldn't copy '" + dialog.FileName + "' file to '" + str3 + "'");
+                        throw new DentalScannerException("Couldn't copy '" + dialog.FileName + "' file to '" + settingsDir + "'");
                     }
                 }
                 else
@@ -824,14 +824,14 @@ namespace DentalScannerSNX
                     return "";
                 }
             }
-            else if (num == (rxdslist.Count + 1))
+            else if (choice == (pnlFiles.Count + 1))
             {
                 m_State = ScannerState.Ready;
                 return "";
             }
             else
             {
-                strResult = rxdslist[num];
+                strResult = pnlFiles[choice];
             }
             return strResult;
         }
@@ -927,27 +927,27 @@ namespace DentalScannerSNX
             // A relative setting is placed under the application's user settings directory. The
             // folder is created on demand, and failures surface as exceptions rather than as an
             // empty path.
-            string str = ScannerSettings.DentalScanner_SNX_LocalConfigurationDirectory;
-            if (string.IsNullOrEmpty(str))
+            string settingsDir = ScannerSettings.DentalScanner_SNX_LocalConfigurationDirectory;
+            if (string.IsNullOrEmpty(settingsDir))
             {
                 throw new Exception("DentalScanner_SNX_LocalConfigurationDirectory is not defined");
             }
-            if (!Path.IsPathRooted(str))
+            if (!Path.IsPathRooted(settingsDir))
             {
-                str = ConfigBase.ApplicationSettings.UserSettingsDirectory + @"\" + str;
+                settingsDir = ConfigBase.ApplicationSettings.UserSettingsDirectory + @"\" + settingsDir;
             }
-            if (!Directory.Exists(str))
+            if (!Directory.Exists(settingsDir))
             {
                 try
                 {
-                    Directory.CreateDirectory(str);
+                    Directory.CreateDirectory(settingsDir);
                 }
                 catch (Exception exception)
                 {
-                    throw new DentalScannerException("Error creating directory " + str);
+                    throw new DentalScannerException("Error creating directory " + settingsDir);
                 }
             }
-            return str;
+            return settingsDir;
         }
         /// <summary>
         /// Files from three sources are gathered into one flat settings folder: the install folder,
@@ -956,7 +956,7 @@ namespace DentalScannerSNX
         /// </summary>
         private void CopyPnlFilesToAppData(bool alsoCopyclbpreset)
         {
-            List<string> rxdslist = new List<string>(new List<string>());
+            List<string> sourceFiles = new List<string>(new List<string>());
 
             //Identica
             string pnlDir = GetIdenticaInstallPath();
@@ -965,27 +965,27 @@ namespace DentalScannerSNX
             // one name.
             if (!(string.IsNullOrEmpty(pnlDir) || !Directory.Exists(pnlDir)))
             {
-                rxdslist.AddRange(Directory.GetFiles(pnlDir, "*.pnl", SearchOption.AllDirectories));
+                sourceFiles.AddRange(Directory.GetFiles(pnlDir, "*.pnl", SearchOption.AllDirectories));
                 if(alsoCopyclbpreset)
                 {
-                    rxdslist.AddRange(Directory.GetFiles(pnlDir, "*.clbpreset", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(pnlDir, "*.clb", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(pnlDir, "*.axis", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(pnlDir, "*.pt", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(pnlDir, "*.clbpreset", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(pnlDir, "*.clb", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(pnlDir, "*.axis", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(pnlDir, "*.pt", SearchOption.TopDirectoryOnly));
                 }
             }
 
             //警告:此PNL路径和APPData特殊文件夹都是会被无条件拷贝的,里面的PNL,clbpreset都要先确定下列目录中存在的所有文件是都是需要的!!
-            string str5 = Path.Combine(ScannerDir, "SNXCalibFiles");
-            if (!(string.IsNullOrEmpty(str5) || !Directory.Exists(str5)))
+            string calibFilesDir = Path.Combine(ScannerDir, "SNXCalibFiles");
+            if (!(string.IsNullOrEmpty(calibFilesDir) || !Directory.Exists(calibFilesDir)))
             {
-                rxdslist.AddRange(Directory.GetFiles(str5, "*.pnl"));
+                sourceFiles.AddRange(Directory.GetFiles(calibFilesDir, "*.pnl"));
                 if (alsoCopyclbpreset)
                 {
-                    rxdslist.AddRange(Directory.GetFiles(str5, "*.clbpreset", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(str5, "*.clb", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(str5, "*.axis", SearchOption.TopDirectoryOnly));
-                    rxdslist.AddRange(Directory.GetFiles(str5, "*.pt", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(calibFilesDir, "*.clbpreset", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(calibFilesDir, "*.clb", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(calibFilesDir, "*.axis", SearchOption.TopDirectoryOnly));
+                    sourceFiles.AddRange(Directory.GetFiles(calibFilesDir, "*.pt", SearchOption.TopDirectoryOnly));
                 }
             }
 
@@ -1001,13 +1001,13 @@ namespace DentalScannerSNX
                     pnlPath = pnlPath.Replace("%MyDocuments%", strMyDocuments);
                     if (Directory.Exists(pnlPath))
                     {
-                        rxdslist.AddRange(Directory.GetFiles(pnlPath, "*.pnl", System.IO.SearchOption.AllDirectories));
+                        sourceFiles.AddRange(Directory.GetFiles(pnlPath, "*.pnl", System.IO.SearchOption.AllDirectories));
                         if (alsoCopyclbpreset)
                         {
-                            rxdslist.AddRange(Directory.GetFiles(pnlPath, "*.clbpreset", SearchOption.AllDirectories));
-                            rxdslist.AddRange(Directory.GetFiles(pnlPath, "*.clb", SearchOption.AllDirectories));
-                            rxdslist.AddRange(Directory.GetFiles(pnlPath, "*.axis", SearchOption.AllDirectories));
-                            rxdslist.AddRange(Directory.GetFiles(pnlPath, "*.pt", SearchOption.AllDirectories));
+                            sourceFiles.AddRange(Directory.GetFiles(pnlPath, "*.clbpreset", SearchOption.AllDirectories));
+                            sourceFiles.AddRange(Directory.GetFiles(pnlPath, "*.clb", SearchOption.AllDirectories));
+                            sourceFiles.AddRange(Directory.GetFiles(pnlPath, "*.axis", SearchOption.AllDirectories));
+                            sourceFiles.AddRange(Directory.GetFiles(pnlPath, "*.pt", SearchOption.AllDirectories));
                         }
                     }
                 }
@@ -1019,29 +1019,29 @@ namespace DentalScannerSNX
 
             string destDir = GetUserSettingsDir();
 
-            foreach (string str4 in rxdslist)
+            foreach (string sourceFile in sourceFiles)
             {
                 string destFileName = "";
                 try
                 {
-                    destFileName = Path.Combine(destDir, Path.GetFileName(str4));
+                    destFileName = Path.Combine(destDir, Path.GetFileName(sourceFile));
                     // A copy is skipped when the destination is at least as new as the source.
                     // When the same name comes from several sources, a later one replaces an
                     // earlier copy only if it is newer.
-                    if (File.Exists(destFileName) && File.GetLastWriteTimeUtc(destFileName) >= File.GetLastWriteTimeUtc(str4))
+                    if (File.Exists(destFileName) && File.GetLastWriteTimeUtc(destFileName) >= File.GetLastWriteTimeUtc(sourceFile))
                     {
                         continue;
                     }
-                    File.Copy(str4, destFileName, true);
+                    File.Copy(sourceFile, destFileName, true);
                     File.SetAttributes(destFileName, FileAttributes.Normal);
                     // Copying the source timestamps lets the newer-or-equal check skip this file
                     // on the next run.
-                    File.SetLastWriteTimeUtc(destFileName, File.GetLastWriteTimeUtc(str4));
-                    File.SetCreationTimeUtc(destFileName, File.GetCreationTimeUtc(str4));
+                    File.SetLastWriteTimeUtc(destFileName, File.GetLastWriteTimeUtc(sourceFile));
+                    File.SetCreationTimeUtc(destFileName, File.GetCreationTimeUtc(sourceFile));
                 }
                 catch (Exception exception)
                 {
-                    throw new DentalScannerException("Couldn't copy '" + str4 + "' file to '" + destDir + "'");
+                    throw new DentalScannerException("Couldn't copy '" + sourceFile + "' file to '" + destDir + "'");
                 }
                 continue;
             }
@@ -1097,8 +1097,8 @@ namespace DentalScannerSNX
             {
                 // A redraw happens only when more than 300 ms have passed since the last update.
                 // Setting MinValue elsewhere guarantees the next tick qualifies.
-                TimeSpan subtraction = DateTime.Now - timeOfLastCameraUpdate;
-                if (subtraction.TotalMilliseconds > 300.0 && ViewerForScannerRendering_AllowsCameraImageUpdateByTimerNow)
+                TimeSpan sinceLastUpdate = DateTime.Now - timeOfLastCameraUpdate;
+                if (sinceLastUpdate.TotalMilliseconds > 300.0 && ViewerForScannerRendering_AllowsCameraImageUpdateByTimerNow)
                 {
                     timeOfLastCameraUpdate = DateTime.MinValue;
                     // The viewer is taken out of idle mode first, otherwise the deferred draw
