@@ -119,7 +119,6 @@ namespace DentalScannerSNX
             private void CleanUp_OnCall_RegionOfInterestFinalise()
             {
                 CleanUp_OnCall_RegionOfInterestDispose();
-                return;
             }
             private void CleanUp_OnCall_RegionOfInterestDispose()
             {
@@ -131,7 +130,6 @@ namespace DentalScannerSNX
                     vobj.Dispose();
                 }
                 this.vobj = null;
-                return;
             }
 
             [HandleProcessCorruptedStateExceptions]
@@ -220,7 +218,6 @@ namespace DentalScannerSNX
         private void CleanUp_OnCall_DentalScannerFinalise()
         {
             CleanUp_OnCall_DentalScannerDispose();
-            return;
         }
 
         private void CleanUp_OnCall_DentalScannerDispose()
@@ -471,9 +468,7 @@ namespace DentalScannerSNX
                 roi = new RegionOfInterestObject();
                 // The oriented box lies in the XY plane around the Z axis. The offsets extend the
                 // first two axes by 3 and the third by 30.
-                DentalBaseDotNet.OBox3 after_obox = after.GetBoundingBoxO_XY(DentalBaseDotNet.Vec3.AxisZ);
-
-                roi.box = after_obox;
+                roi.box = after.GetBoundingBoxO_XY(DentalBaseDotNet.Vec3.AxisZ);
                 roi.box.ExtendAxisLengthOffset(3.0, 3.0, 30.0);
             }
             return true;
@@ -546,7 +541,7 @@ namespace DentalScannerSNX
                 }
                 else
                 {
-                    p =  (double)pos / (double)upper;
+                    p = (double)pos / upper;
                 }
             }
             int stepsTotal = _snxStepCount;
@@ -554,25 +549,19 @@ namespace DentalScannerSNX
             // progress.
             if (stepsTotal > 0)
             {
-                int stepsTotal_divisor = stepsTotal;
                 int stepsDone = _snxStepCountDone;
                 int stepsDoneClamped;
                 if (stepsDone < 0)
                 {
                     stepsDoneClamped = 0;
                 }
+                else if (stepsDone <= stepsTotal)
+                {
+                    stepsDoneClamped = stepsDone;
+                }
                 else
                 {
-                    int stepsDoneAtMostTotal;
-                    if (stepsDone <= stepsTotal_divisor)
-                    {
-                        stepsDoneAtMostTotal = stepsDone;
-                    }
-                    else
-                    {
-                        stepsDoneAtMostTotal = stepsTotal_divisor;
-                    }
-                    stepsDoneClamped = stepsDoneAtMostTotal;
+                    stepsDoneClamped = stepsTotal;
                 }
                 // Integer + double promotes to double, so the division is not truncated.
                 p = (stepsDoneClamped + p) / stepsTotal;
@@ -607,49 +596,41 @@ namespace DentalScannerSNX
                     Scanner* pScanner = m_pScanner;
                     if (pScanner != null && Module1.up(pScanner))
                     {
-                        if (!double.IsNaN(value))
+                        // The value is remembered only when a working scanner received it.
+                        m_lastSetBrightness = value;
+                        // Brightness arrives as 0..1 and the device takes an integer
+                        // percentage 0..100. Exact halves round up because the floor is chosen
+                        // only when it is strictly nearer. Example: 0.425 gives 42.5, which
+                        // becomes 43. A value of 1.5 gives 150, which is clamped to 100, and
+                        // -0.2 is clamped to 0.
+                        double scaled = value * 100.0;
+                        double ceiling = Math.Ceiling(scaled);
+                        double floor = Math.Floor(scaled);
+                        double nearest;
+                        if (ceiling - scaled > scaled - floor)
                         {
-                            // The value is remembered only when a working scanner received it.
-                            m_lastSetBrightness = value;
-                            // Brightness arrives as 0..1 and the device takes an integer
-                            // percentage 0..100. Exact halves round up because the floor is chosen
-                            // only when it is strictly nearer. Example: 0.425 gives 42.5, which
-                            // becomes 43. A value of 1.5 gives 150, which is clamped to 100, and
-                            // -0.2 is clamped to 0.
-                            double scaled = value * 100.0;
-                            double ceiling = Math.Ceiling(scaled);
-                            double floor = Math.Floor(scaled);
-                            double nearest;
-                            if (ceiling - scaled > scaled - floor)
-                            {
-                                nearest = floor;
-                            }
-                            else
-                            {
-                                nearest = ceiling;
-                            }
-                            int rounded = (int)nearest;
-                            int percent;
-                            if (rounded < 0)
-                            {
-                                percent = 0;
-                            }
-                            else
-                            {
-                                int percentAtMost100;
-                                if (rounded <= 100)
-                                {
-                                    percentAtMost100 = rounded;
-                                }
-                                else
-                                {
-                                    percentAtMost100 = 100;
-                                }
-                                percent = percentAtMost100;
-                            }
-                            Trace.WriteLine("DentalScannerSNX::Brightness=" + percent);
-                            Module1.ut(m_pScanner, percent);
+                            nearest = floor;
                         }
+                        else
+                        {
+                            nearest = ceiling;
+                        }
+                        int rounded = (int)nearest;
+                        int percent;
+                        if (rounded < 0)
+                        {
+                            percent = 0;
+                        }
+                        else if (rounded <= 100)
+                        {
+                            percent = rounded;
+                        }
+                        else
+                        {
+                            percent = 100;
+                        }
+                        Trace.WriteLine("DentalScannerSNX::Brightness=" + percent);
+                        Module1.ut(m_pScanner, percent);
                         // Resetting to MinValue makes the input timer treat the camera image as
                         // stale, so it redraws on its next tick.
                         timeOfLastCameraUpdate = DateTime.MinValue;
@@ -659,7 +640,6 @@ namespace DentalScannerSNX
                         }
                     }
                 }
-                return;
             }
         }
         public override bool HasBrightness
@@ -705,8 +685,7 @@ namespace DentalScannerSNX
                 DentalBaseDotNet.ABox3 aBox = DentalBaseDotNet.ABox3.EmptyBox;
                 foreach (SingleScan scan in m_currentModelScans)
                 {
-                    DentalBaseDotNet.ABox3 vboxBoundingBox = scan.BoundingBox;
-                    aBox.ExtendBy(vboxBoundingBox);
+                    aBox.ExtendBy(scan.BoundingBox);
                 }
                 return aBox;
             }
@@ -772,11 +751,10 @@ namespace DentalScannerSNX
 
         private string GetPnlFilePath()
         {
-            bool bResult = true;
             // The dialog index maps as follows: 0..n-1 pick a listed file, n means "other file",
             // and n+1 means cancel, where n is the number of .pnl files found.
             string strResult = null;
-            List<string> pnlFiles = new List<string>(new List<string>());
+            List<string> pnlFiles = new List<string>();
             string settingsDir = GetUserSettingsDir();
             if (!(string.IsNullOrEmpty(settingsDir) || !Directory.Exists(settingsDir)))
             {
@@ -798,8 +776,7 @@ namespace DentalScannerSNX
                 dialog.Filter = "Calibration files (.pnl)|*.pnl";
                 // ShowDialog returns a nullable bool, and only an explicit true counts as
                 // accepted.
-                bool? dialogResult = dialog.ShowDialog();
-                if (dialogResult.HasValue && dialogResult.Value == bResult)
+                if (dialog.ShowDialog() == true)
                 {
                     try
                     {
@@ -811,7 +788,7 @@ namespace DentalScannerSNX
                         File.SetAttributes(destFileName, FileAttributes.Normal);
                         strResult = destFileName;
                     }
-                    catch (Exception exception)
+                    catch (Exception)
                     {
                         throw new DentalScannerException("Couldn't copy '" + dialog.FileName + "' file to '" + settingsDir + "'");
                     }
@@ -901,7 +878,7 @@ namespace DentalScannerSNX
                                     return string.Empty;
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 Trace.WriteLine("DentalScannerSNX-Error: Invalid uninstall string of original Identica Software, please check registry key: " + registryPath + " content=" + uninstallString);
                             }
@@ -910,7 +887,7 @@ namespace DentalScannerSNX
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -942,7 +919,7 @@ namespace DentalScannerSNX
                 {
                     Directory.CreateDirectory(settingsDir);
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     throw new DentalScannerException("Error creating directory " + settingsDir);
                 }
@@ -956,7 +933,7 @@ namespace DentalScannerSNX
         /// </summary>
         private void CopyPnlFilesToAppData(bool alsoCopyclbpreset)
         {
-            List<string> sourceFiles = new List<string>(new List<string>());
+            List<string> sourceFiles = new List<string>();
 
             //Identica
             string pnlDir = GetIdenticaInstallPath();
@@ -1039,11 +1016,10 @@ namespace DentalScannerSNX
                     File.SetLastWriteTimeUtc(destFileName, File.GetLastWriteTimeUtc(sourceFile));
                     File.SetCreationTimeUtc(destFileName, File.GetCreationTimeUtc(sourceFile));
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     throw new DentalScannerException("Couldn't copy '" + sourceFile + "' file to '" + destDir + "'");
                 }
-                continue;
             }
         }
 
